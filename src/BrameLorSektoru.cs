@@ -274,17 +274,17 @@ public sealed class BrameLorSektoru : ArayuzSektoru
     /// <summary>Demo verisi üzerinde açılan ekran senaryoları.</summary>
     public override System.Collections.Generic.IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app)
     {
-        yield return new("sayfa-ilac-turu-tum", "s:ilac-turu", new { sekme = "tum" });
-        yield return new("sayfa-ilac-turu-prn", "s:ilac-turu", new { bolum = "prn" });
-        yield return new("sayfa-ilac-turu-ozet", "s:ilac-turu", new { bolum = "ozet" });
+        yield return new("sayfa-ilac-turu-tum", "s:ilac-turu", new { dilim = "tum" });
+        yield return new("sayfa-ilac-turu-prn", "s:ilac-turu", new { sekme = "prn" });
+        yield return new("sayfa-ilac-turu-ozet", "s:ilac-turu", new { sekme = "ozet" });
         yield return new("sayfa-bakim-turu-blok-a", "s:bakim-turu", new { blok = "A" });
-        yield return new("sayfa-donem-sonu-bakanlik", "s:donem-sonu", new { bolum = "bakanlik" });
-        yield return new("sayfa-donem-sonu-takvim", "s:donem-sonu", new { bolum = "takvim" });
+        yield return new("sayfa-donem-sonu-bakanlik", "s:donem-sonu", new { sekme = "bakanlik" });
+        yield return new("sayfa-donem-sonu-takvim", "s:donem-sonu", new { sekme = "takvim" });
         // Goes back to the first day of the current month, then two more months, formatted
         // invariantly as year-month; for example, in May 2025 this gives 2025-03.
         var ay = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(-2)
             .ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
-        yield return new("sayfa-donem-sonu-onayli-ay", "s:donem-sonu", new { ay, bolum = "aile" });
+        yield return new("sayfa-donem-sonu-onayli-ay", "s:donem-sonu", new { ay, sekme = "aile" });
 
         // Opens only when an active resident with allergies recorded exists; otherwise the
         // scenario is skipped.

@@ -140,7 +140,7 @@ public static class Cb
             if (!ok) throw new Hata($"Yatak uyumsuz: {kod} {app.Goster("yatak", "grup", grup)} grubuna ayrılmış; sakinin hizmet türü / engel grubu uymuyor.");
         }
     }
-    public static void YatakDurumYenile(Uygulama app, IEnumerable<long> ids)
+    public static void YatakDurumYenile(Uygulama app, params long[] ids)
     {
         foreach (var id in ids.Where(i => i != 0).Distinct().ToList())
         {

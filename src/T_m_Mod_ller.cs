@@ -49,3 +49,5 @@ public sealed record TakipOgesi(
 public sealed record TakipHedefi(
     string Tur, string Ad, long Id = 0,
     IReadOnlyDictionary<string, object?>? Parametreler = null);
+
+public sealed record DenetimMaddesi(string Madde, int Agirlik, bool Karsilandi, string Ayrinti);

@@ -6,7 +6,7 @@ public sealed record OlcekTanimi(
     IReadOnlyList<(string ilkÖğe, string Etiket, IReadOnlyList<(string Deger, string Metin)> Secenekler)> Maddeler);
 
 /// <summary>Ölçek değerlendirmesinden çıkan ölçülü hüküm.</summary>
-public sealed record OlcekSonucu(string Risk, string Metin, string BakimDuzeyi);
+public sealed record OlcekSonucu(string Risk, string Metin, string? BakimDuzeyi = null);
 
 /// <summary>O an tablette oturum açan personel.</summary>
 public sealed class TabletOturumu
@@ -17,10 +17,10 @@ public sealed class TabletOturumu
     /// </summary>
     public long PersonelId { get; set; }
     /// <summary>
-    /// When the session was recorded; each lockout entry keeps its own start time apart from this
-    /// one.
+    /// When the session was recorded; each lockout entry keeps its own lock end time apart from
+    /// this one.
     /// </summary>
     public DateTime Zaman { get; set; }
-    /// <summary>Kaba kuvvet savunması: personel → (art arda yanlış sayısı, başlangıç).</summary>
-    public Dictionary<long, (int, DateTime)> PinKilidi { get; } = new();
+    /// <summary>Kaba kuvvet savunması: personel → (art arda yanlış sayısı, kilidin bitişi).</summary>
+    public Dictionary<long, (int Hatali, DateTime Kilit)> PinKilidi { get; } = new();
 }

@@ -56,29 +56,37 @@ internal static class PdfBasici
         Bosalt();
     }
 
-    /// <summary>Bölüme (tablolar dahil) bir blok basar.</summary>
-    static void Bas(Section s, BelgeYazici.Blok blok)
+    /// <summary>Basılacak yer: bölüm (tablo eklenebilir) ya da iki sütunlu düzenin hücresi (tablo yok, tablolar satır satır yazılır).</summary>
+    sealed record Hedef(Func<Paragraph> Paragraf, Func<Table>? Tablo);
+
+    static void Bas(Section s, BelgeYazici.Blok blok) => Bas(new Hedef(s.AddParagraph, s.AddTable), blok);
+
+    static Table Cizgili(Table t) { t.Borders.Color = Cizgi; t.Borders.Width = 0.5; return t; }
+
+    static void Bas(Hedef h, BelgeYazici.Blok blok)
     {
         switch (blok)
         {
             case BelgeYazici.KutuBlok k:
-                var bas = s.AddParagraph();
+                var bas = h.Paragraf();
                 Yazi(bas, k.Baslik, 10, true);
                 bas.Format.Shading.Color = Golge;
                 bas.Format.SpaceBefore = Unit.FromPoint(6);
-                if (k.Metin is not null) Isaretli(s.AddParagraph(), k.Metin);
-                foreach (var ic in k.Icerik?.Bloklar ?? []) Bas(s, ic);
+                if (k.Metin is not null) Isaretli(h.Paragraf(), k.Metin);
+                foreach (var ic in k.Icerik?.Bloklar ?? []) Bas(h, ic);
                 break;
-            case BelgeYazici.IkiSutunBlok ik:
-                var t = s.AddTable();
+            case BelgeYazici.IkiSutunBlok ik when h.Tablo is { } tablo:
+                var t = tablo();
                 t.AddColumn(Unit.FromCentimeter(8.7)); t.AddColumn(Unit.FromCentimeter(8.7));
                 var r = t.AddRow();
                 foreach (var (hucre, taraf) in new[] { (r.Cells[0], ik.Sol), (r.Cells[1], ik.Sag) })
-                    foreach (var ic in taraf.Bloklar) Hucreye(hucre, ic);
+                    foreach (var ic in taraf.Bloklar) Bas(new Hedef(hucre.AddParagraph, null), ic);
                 break;
-            case BelgeYazici.TanimBlok tb:
-                var tt = s.AddTable();
-                tt.Borders.Color = Cizgi; tt.Borders.Width = 0.5;
+            case BelgeYazici.IkiSutunBlok ik:
+                foreach (var ic in ik.Sol.Bloklar.Concat(ik.Sag.Bloklar)) Bas(h, ic);
+                break;
+            case BelgeYazici.TanimBlok tb when h.Tablo is { } tablo:
+                var tt = Cizgili(tablo());
                 tt.AddColumn(Unit.FromCentimeter(5)); tt.AddColumn(Unit.FromCentimeter(12.4));
                 foreach (var (e, d) in tb.Satirlar)
                 {
@@ -87,16 +95,18 @@ internal static class PdfBasici
                     Isaretli(rr.Cells[0].AddParagraph(), e); Isaretli(rr.Cells[1].AddParagraph(), d);
                 }
                 break;
-            case BelgeYazici.TabloBlok tab:
-                var tablo = s.AddTable();
-                tablo.Borders.Color = Cizgi; tablo.Borders.Width = 0.5;
+            case BelgeYazici.TanimBlok tb:
+                foreach (var (e, d) in tb.Satirlar) Isaretli(h.Paragraf(), e + ": " + d);
+                break;
+            case BelgeYazici.TabloBlok tab when h.Tablo is { } tablo:
+                var tb2 = Cizgili(tablo());
                 var genislik = 17.4 / Math.Max(1, tab.Basliklar.Count);
-                foreach (var _ in tab.Basliklar) tablo.AddColumn(Unit.FromCentimeter(genislik));
-                var ust = tablo.AddRow(); ust.HeadingFormat = true; ust.Shading.Color = Golge; ust.Format.Font.Bold = true;
+                foreach (var _ in tab.Basliklar) tb2.AddColumn(Unit.FromCentimeter(genislik));
+                var ust = tb2.AddRow(); ust.HeadingFormat = true; ust.Shading.Color = Golge; ust.Format.Font.Bold = true;
                 for (var i = 0; i < tab.Basliklar.Count; i++) Isaretli(ust.Cells[i].AddParagraph(), tab.Basliklar[i]);
                 foreach (var satir in tab.Satirlar)
                 {
-                    var sr = tablo.AddRow();
+                    var sr = tb2.AddRow();
                     if (tab.Yukseklik is { } y) { sr.Height = Unit.FromPoint(y); sr.HeightRule = RowHeightRule.AtLeast; }
                     for (var i = 0; i < tab.Basliklar.Count && i < satir.Count; i++)
                     {
@@ -105,58 +115,35 @@ internal static class PdfBasici
                         Isaretli(p, satir[i] ?? string.Empty);
                     }
                 }
-                s.AddParagraph();
+                h.Paragraf();
                 break;
-            case BelgeYazici.ImzaBlok ib:
-                var it = s.AddTable();
+            case BelgeYazici.TabloBlok tab:
+                foreach (var satir in tab.Satirlar) Isaretli(h.Paragraf(), string.Join(" · ", satir.Select(x => x ?? string.Empty)));
+                break;
+            case BelgeYazici.ImzaBlok ib when h.Tablo is { } tablo:
+                var it = tablo();
                 it.TopPadding = Unit.FromPoint(18);
                 foreach (var _ in ib.Imzalar) it.AddColumn(Unit.FromCentimeter(17.4 / Math.Max(1, ib.Imzalar.Count)));
                 var ir = it.AddRow();
-                for (var i = 0; i < ib.Imzalar.Count; i++) ImzaYaz(ir.Cells[i], ib.Imzalar[i]);
+                for (var i = 0; i < ib.Imzalar.Count; i++) ImzaYaz(ir.Cells[i].AddParagraph, ib.Imzalar[i]);
                 break;
-            case BelgeYazici.ParagrafBlok pb: Isaretli(s.AddParagraph(), pb.Metin); break;
+            case BelgeYazici.ImzaBlok ib:
+                foreach (var imza in ib.Imzalar) ImzaYaz(h.Paragraf, imza);
+                break;
+            case BelgeYazici.ParagrafBlok pb: Isaretli(h.Paragraf(), pb.Metin); break;
             case BelgeYazici.NotBlok nb:
-                var np = s.AddParagraph();
+                var np = h.Paragraf();
                 np.Format.Font.Size = 7; np.Format.Font.Italic = true; np.Format.SpaceBefore = Unit.FromPoint(10);
                 Isaretli(np, nb.Metin);
                 break;
         }
     }
 
-    static void ImzaYaz(Cell c, Imza imza)
+    static void ImzaYaz(Func<Paragraph> paragraf, Imza imza)
     {
-        Yazi(c.AddParagraph(), imza.Etiket, 9, true);
-        c.AddParagraph().AddLineBreak();
-        c.AddParagraph("______________________________");
-        if (imza.Ad is not null) c.AddParagraph(imza.Ad);
-    }
-
-    /// <summary>İki sütunlu düzende hücreye basar; hücrede tablo olmadığından tablolar satır satır yazılır.</summary>
-    static void Hucreye(Cell c, BelgeYazici.Blok blok)
-    {
-        switch (blok)
-        {
-            case BelgeYazici.KutuBlok k:
-                var bas = c.AddParagraph();
-                Yazi(bas, k.Baslik, 10, true);
-                bas.Format.Shading.Color = Golge;
-                if (k.Metin is not null) Isaretli(c.AddParagraph(), k.Metin);
-                foreach (var ic in k.Icerik?.Bloklar ?? []) Hucreye(c, ic);
-                break;
-            case BelgeYazici.TanimBlok tb:
-                foreach (var (e, d) in tb.Satirlar) Isaretli(c.AddParagraph(), e + ": " + d);
-                break;
-            case BelgeYazici.TabloBlok tab:
-                foreach (var satir in tab.Satirlar) Isaretli(c.AddParagraph(), string.Join(" · ", satir.Select(x => x ?? string.Empty)));
-                break;
-            case BelgeYazici.IkiSutunBlok ik:
-                foreach (var ic in ik.Sol.Bloklar.Concat(ik.Sag.Bloklar)) Hucreye(c, ic);
-                break;
-            case BelgeYazici.ImzaBlok ib:
-                foreach (var imza in ib.Imzalar) ImzaYaz(c, imza);
-                break;
-            case BelgeYazici.ParagrafBlok pb: Isaretli(c.AddParagraph(), pb.Metin); break;
-            case BelgeYazici.NotBlok nb: Isaretli(c.AddParagraph(), nb.Metin); break;
-        }
+        Yazi(paragraf(), imza.Etiket, 9, true);
+        paragraf().AddLineBreak();
+        paragraf().AddText("______________________________");
+        if (imza.Ad is not null) paragraf().AddText(imza.Ad);
     }
 }

@@ -34,23 +34,23 @@ public static class Baslat
     /// <summary>Her d.Test yeni bir demo veritabanında, sistem kimliğiyle koşar.</summary>
     static int Testler(ArayuzSektoru sektor)
     {
-        var sayilar = new Davranis();
-        sektor.Davranislar(sayilar);
+        var d = new Davranis();
+        sektor.Davranislar(d);
         int gecen = 0, kalan = 0;
-        foreach (var (ad, _) in sayilar.Testler)
+        for (var i = 0; i < d.Testler.Count; i++)
         {
             var yol = GeciciVeriYolu();
             try
             {
                 using var app = UygulamaAc(sektor, yol);
                 DemoYukle(app);
-                app.Davranis.Testler.First(t => t.Ad == ad).Govde(app);
-                Console.WriteLine("GEÇTİ  " + ad);
+                app.Davranis.Testler[i].Govde(app);
+                Console.WriteLine("GEÇTİ  " + d.Testler[i].Ad);
                 gecen++;
             }
             catch (Exception e)
             {
-                Console.WriteLine("KALDI  " + ad + ": " + (e is Hata ? e.Message : e.ToString()));
+                Console.WriteLine("KALDI  " + d.Testler[i].Ad + ": " + (e is Hata ? e.Message : e.ToString()));
                 kalan++;
             }
             finally

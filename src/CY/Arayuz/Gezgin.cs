@@ -34,7 +34,7 @@ public static class Ileti
         if (!string.IsNullOrWhiteSpace(adres)) Process.Start(new ProcessStartInfo(adres) { UseShellExecute = true });
     }
 
-    internal static void Uyar(string mesaj) => MessageBox.Show(Application.Current?.MainWindow!, mesaj, "Kaydedilemedi", MessageBoxButton.OK, MessageBoxImage.Warning);
+    internal static void Uyar(string mesaj) => MessageBox.Show(mesaj, "Kaydedilemedi", MessageBoxButton.OK, MessageBoxImage.Warning);
 }
 
 public static class KayitIslemleri

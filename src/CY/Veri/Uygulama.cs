@@ -158,19 +158,17 @@ public class Uygulama : IDisposable
                 k["ara_toplam"] = k.Ondalik("ara_toplam"); k["matrah"] = matrah; k["kdv_tutari"] = kdv; k["genel_toplam"] = matrah + kdv;
             }
 
-            var sutunlar = t.Saklananlar.Where(a => k.ContainsKey(a.Ad)).ToList();
-            var degerler = sutunlar.Select(a => Sakla(a, k[a.Ad])).ToList();
             if (eski is null)
             {
-                sonucId = sutunlar.Count == 0
-                    ? Db.Ekle($"INSERT INTO `{t.Ad}` DEFAULT VALUES")
-                    : Db.Ekle($"INSERT INTO `{t.Ad}` ({string.Join(", ", sutunlar.Select(a => $"`{a.Ad}`"))}) VALUES ({string.Join(", ", sutunlar.Select(_ => "?"))})", degerler.ToArray());
+                sonucId = SatirEkle(t, k);
                 foreach (var a in t.Alanlar.Where(a => a.Otomatik is not null && k.Bos(a.Ad)))
                     Db.Sorgu($"UPDATE `{t.Ad}` SET `{a.Ad}` = ? WHERE `id` = ?", a.Otomatik + sonucId.ToString("D6", Inv), sonucId);
             }
             else
             {
                 sonucId = eski.Id;
+                var sutunlar = t.Saklananlar.Where(a => k.ContainsKey(a.Ad)).ToList();
+                var degerler = sutunlar.Select(a => Sakla(a, k[a.Ad]));
                 if (sutunlar.Count > 0)
                     Db.Sorgu($"UPDATE `{t.Ad}` SET {string.Join(", ", sutunlar.Select(a => $"`{a.Ad}` = ?"))} WHERE `id` = ?", degerler.Append(sonucId).ToArray());
             }
@@ -188,13 +186,17 @@ public class Uygulama : IDisposable
     {
         var t = Tablo(tablo);
         Db.Sorgu($"DELETE FROM `{t.Ad}` WHERE `{anahtar}` = ?", ustId);
-        foreach (var kalem in kalemler)
-        {
-            var k = new Kayit(kalem) { [anahtar] = ustId };
-            var sutunlar = t.Saklananlar.Where(a => k.ContainsKey(a.Ad)).ToList();
-            Db.Sorgu($"INSERT INTO `{t.Ad}` ({string.Join(", ", sutunlar.Select(a => $"`{a.Ad}`"))}) VALUES ({string.Join(", ", sutunlar.Select(_ => "?"))})",
+        foreach (var kalem in kalemler) SatirEkle(t, new Kayit(kalem) { [anahtar] = ustId });
+    }
+
+    /// <summary>Kaydın şemada sütunu olan alanlarını yeni satır olarak yazar; yeni id'yi döner.</summary>
+    long SatirEkle(TabloTanimi t, Kayit k)
+    {
+        var sutunlar = t.Saklananlar.Where(a => k.ContainsKey(a.Ad)).ToList();
+        return sutunlar.Count == 0
+            ? Db.Ekle($"INSERT INTO `{t.Ad}` DEFAULT VALUES")
+            : Db.Ekle($"INSERT INTO `{t.Ad}` ({string.Join(", ", sutunlar.Select(a => $"`{a.Ad}`"))}) VALUES ({string.Join(", ", sutunlar.Select(_ => "?"))})",
                 sutunlar.Select(a => Sakla(a, k[a.Ad])).ToArray());
-        }
     }
 
     /// <summary>Kaydı kancalarıyla ve kalemleriyle siler.</summary>

@@ -2,7 +2,7 @@ using CY.Veri;
 
 namespace BrameLor.Tests;
 
-/// <summary>Demo verisi, yakınlar ve yataklar.</summary>
+/// <summary>Demo verisi, yakınlar, yataklar ve ölçek maddeleri.</summary>
 public class SakinYatakTestleri
 {
     [Fact]
@@ -58,5 +58,19 @@ public class SakinYatakTestleri
         var bos = app.Kaydet("yatak", new Kayit { ["blok"] = "D", ["oda_no"] = "1" });
         app.Sil("yatak", bos);
         Assert.Null(app.Bul("yatak", bos));
+    }
+
+    /// <summary>Form, ayrıntı ve listeler seçenekleri şemadan alır: her ölçek maddesinin her yanıtı (en yükseği dahil) etiketiyle orada.</summary>
+    [Fact]
+    public void OlcekMaddelerininTumYanitlariSemadaEtiketleriyle()
+    {
+        using var o = new Ortam(demo: false);
+        var app = o.App;
+        foreach (var (_, tanim) in Cb.Olcekler)
+            foreach (var (alan, _, secenekler) in tanim.Maddeler ?? [])
+            {
+                Assert.Equal(secenekler.Count, app.Sema.Tablo("degerlendirme")!.Alan(alan)!.Secenekler.Count);
+                foreach (var (deger, metin) in secenekler) Assert.Equal(metin, app.Goster("degerlendirme", alan, deger));
+            }
     }
 }

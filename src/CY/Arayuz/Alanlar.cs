@@ -1,6 +1,6 @@
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using CY.Veri;
 
@@ -88,6 +88,38 @@ public class IzgaraPanel : Panel
     }
 }
 
+/// <summary>Tablo ızgarası; son ölçümdeki doğal genişliğini (sığmasa da kırpılmamış) tutar.</summary>
+public class TabloIzgarasi : Grid
+{
+    public double DogalGenislik { get; private set; }
+
+    protected override Size MeasureOverride(Size sinir)
+    {
+        var boy = base.MeasureOverride(sinir);
+        DogalGenislik = boy.Width;
+        return boy;
+    }
+}
+
+/// <summary>Tablonun kaydırıcısı: sayfaya sığan tablo sayfa genişliğinde ölçülür (sütunları sarar), sığmayan yana kayar;
+/// fare tekerleğini yutmaz, sayfa kaymaya devam eder.</summary>
+public class TabloKaydirici : ScrollViewer
+{
+    public TabloKaydirici() => VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+
+    protected override Size MeasureOverride(Size sinir)
+    {
+        if (Content is TabloIzgarasi g && !double.IsInfinity(sinir.Width))
+        {
+            g.Measure(new Size(sinir.Width, double.PositiveInfinity));
+            HorizontalScrollBarVisibility = g.DogalGenislik > sinir.Width + 0.5 ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+        }
+        return base.MeasureOverride(sinir);
+    }
+
+    protected override void OnMouseWheel(MouseWheelEventArgs e) { }
+}
+
 /// <summary>Etiketli alanların ortak başlığı.</summary>
 public abstract class EtiketliAlan : StackPanel
 {
@@ -153,7 +185,7 @@ public class SayiAlani : EtiketliAlan
         Children.Add(satir);
     }
 
-    string Bicim(decimal d) => Math.Round(d, basamak, MidpointRounding.AwayFromZero).ToString(SabitBasamak ? "N" + basamak : "0.##########", Tr.Kultur);
+    string Bicim(decimal d) => Math.Round(d, basamak, MidpointRounding.AwayFromZero).ToString(SabitBasamak ? "F" + basamak : "0.##########", Tr.Kultur);
 
     /// <summary>Girilen sayı; boş, okunamayan ya da aralık dışı değer null.</summary>
     public decimal? Deger
@@ -161,8 +193,8 @@ public class SayiAlani : EtiketliAlan
         get
         {
             var t = Kutu.Text.Trim().Replace(" ", "");
-            if (t.Length == 0) return null;
-            if (!decimal.TryParse(t, NumberStyles.Number, Tr.Kultur, out var d) && !decimal.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return null;
+            if (!Cevir.SayisalMi(t)) return null;
+            var d = Cevir.Ondalik(t);
             return (min is { } a && d < a) || (max is { } b && d > b) ? null : d;
         }
     }

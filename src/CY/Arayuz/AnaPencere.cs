@@ -72,6 +72,7 @@ internal sealed class AnaPencere : Window
         foreach (var t in App.Sema.Tablolar.Where(t => !t.Sistem)) Oge(t.Baslik, null, () => ListeAc(t.Ad, null));
         Grup("Yönetim");
         Oge("İşlem kaydı", "kalkan", () => Goster("İşlem kaydı", () => Gorunumler.IslemKaydi(App), "islem_kaydi"));
+        if (App.Kimlik.Izin("ayar", "yaz")) Oge(App.Sema.Tablo("ayar")!.Baslik, "liste", () => ListeAc("ayar", null));
         var kim = App.Kimlik.Kullanici;
         var cikis = Ui.Dikey(4, Ui.Yazi(kim?.Metin("ad_soyad") ?? "Sistem", soluk: true, boyut: 12));
         cikis.Margin = new Thickness(6, 16, 0, 0);

@@ -141,7 +141,7 @@ internal sealed class FormPenceresi : Window
             kalemler = kalemSatirlari.Select(s => new Kayit(s.Kalem)
             {
                 ["hizmet"] = s.Hizmet.SeciliDeger, ["aciklama"] = s.Aciklama.Deger, ["miktar"] = s.Miktar.Deger ?? 0m,
-                ["birim_fiyat"] = s.Fiyat.Deger ?? 0m, ["sakin_id"] = k["sakin_id"],
+                ["birim_fiyat"] = s.Fiyat.Deger ?? 0m, ["sakin_id"] = s.Kalem.Bos("sakin_id") ? k["sakin_id"] : s.Kalem["sakin_id"],
             }).ToList();
         try
         {

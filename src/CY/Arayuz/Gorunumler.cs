@@ -25,6 +25,9 @@ internal static class Gorunumler
         };
     }
 
+    /// <summary>Kullanıcı tabloya yazabilir ve tablo bir kalem tablosu değil (kalemler üst kaydın formunda değişir).</summary>
+    static bool Yazilir(Uygulama app, TabloTanimi t) => !app.Sema.Tablolar.Any(x => x.Kalem?.Tablo == t.Ad) && app.Kimlik.Izin(t.Ad, "yaz");
+
     public static SayfaIcerigi Liste(Uygulama app, TabloTanimi t, object? filtre)
     {
         var kosul = new Kosul();
@@ -36,15 +39,14 @@ internal static class Gorunumler
         sutunlar.AddRange(alanlar.Select(a => new TabloSutunu(a.Etiket, a.Tur is "tam" or "ondalik", "Auto", 0, a.Tur == "metin")));
         var tablo = Ui.Tablo(sutunlar,
             satirlar.Select(k => new object?[] { Ui.Baglanti("Aç", () => Gezgin.Ac(t.Ad, k.Id)) }.Concat(alanlar.Select(a => (object?)Hucre(app, t, a, k))).ToArray()).ToList(),
-            bosMesaj: "Kayıt yok.", satirRenkKural: renk is null ? null : i => renk(satirlar[i], app), p8: true);
+            bosMesaj: "Kayıt yok.", satirRenkKural: renk is null ? null : i => renk(satirlar[i], app));
         var icerik = new SayfaIcerigi(tablo)
         {
             AltBaslik = (kosul.Count > 0 ? "Süzgeç: " + string.Join(", ", kosul.Select(p => $"{t.Alan(p.Key)?.Etiket ?? p.Key} = {app.Goster(t.Ad, p.Key, p.Value)}")) + " · " : "")
                 + $"{satirlar.Count} kayıt" + (satirlar.Count == ListeSiniri ? $" (en yeni {ListeSiniri})" : ""),
         };
         if (kosul.Count > 0) icerik.Aksiyonlar.Add(Ui.Buton("Süzgeci kaldır", "ikincil", "liste", () => Gezgin.Liste(t.Ad)));
-        var kalemTablosu = app.Sema.Tablolar.Any(x => x.Kalem?.Tablo == t.Ad);
-        if (!kalemTablosu && app.Kimlik.Izin(t.Ad, "yaz"))
+        if (Yazilir(app, t))
             icerik.Aksiyonlar.Add(Ui.Buton("Yeni", "ana", "kaydet", () => { if (Gezgin.YeniKayit(t.Ad, filtre) is { } id) Gezgin.Ac(t.Ad, id); }));
         return icerik;
     }
@@ -69,7 +71,7 @@ internal static class Gorunumler
             if (tablo == t.Ad && app.Davranis.BelgeYazicilari.ContainsKey(belge)
                 && (!app.Davranis.BelgeKosullari.TryGetValue(belge, out var kosul) || kosul(k, app)))
                 icerik.Aksiyonlar.Add(Ui.Buton(baslik, "ikincil", "yazdir", () => Gezgin.Yazdir(t.Ad, id, belge)));
-        if (app.Kimlik.Izin(t.Ad, "yaz"))
+        if (Yazilir(app, t))
         {
             icerik.Aksiyonlar.Add(Ui.Buton("Düzenle", "ana", "kaydet", () => { if (Gezgin.Duzenle(t.Ad, id)) Gezgin.Yenile(); }));
             icerik.Aksiyonlar.Add(Ui.Buton("Sil", "tehlike", null, () =>
@@ -97,6 +99,6 @@ internal static class Gorunumler
                     Tr.TarihSaatBicim(k["zaman"]), k.Bos("kullanici_id") ? "Sistem" : app.GorunumAdi("kullanici", k.Tam("kullanici_id")),
                     IslemAdi(k.Metin("islem")), t?.Baslik ?? k.Metin("tablo"), kayit, k.Metin("aciklama"),
                 };
-            }).ToList(), bos: "İşlem kaydı yok.", p8: true);
+            }).ToList(), bos: "İşlem kaydı yok.");
     }
 }

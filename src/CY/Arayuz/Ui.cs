@@ -216,14 +216,15 @@ public static class Ui
         return new GridLength(double.Parse(m, System.Globalization.CultureInfo.InvariantCulture));
     }
 
-    /// <summary>Başlıklı tablo; hücre metin, öğe ya da boş. bosMesaj ve bos aynı şeydir: satır yokken gösterilen metin.</summary>
+    /// <summary>Başlıklı tablo; hücre metin, öğe ya da boş. bosMesaj ve bos aynı şeydir: satır yokken gösterilen metin.
+    /// Sayfaya sığmayan tablo yana kayar (TabloKaydirici); p8 bunu değiştirmez.</summary>
     public static FrameworkElement Tablo(IEnumerable<TabloSutunu> sutunlar, IEnumerable<object?[]> satirlar,
         object?[]? altBilgi = null, Action<int>? p4 = null, string? bosMesaj = null, bool bicimle = false,
         Func<int, string?>? satirRenkKural = null, bool p8 = false, string? bos = null)
     {
         var s = sutunlar.ToList(); var r = satirlar.ToList();
         if (r.Count == 0) return Bos(bosMesaj ?? bos ?? "Kayıt yok.");
-        var g = new Grid();
+        var g = new TabloIzgarasi();
         foreach (var c in s) g.ColumnDefinitions.Add(new ColumnDefinition { Width = Uzunluk(c.Genislik), MinWidth = c.MinGenislik });
         void Satir(object?[] hucreler, int satir, Brush? zemin, bool kalin)
         {
@@ -254,7 +255,7 @@ public static class Ui
         Satir(s.Select(c => (object?)c.Baslik).ToArray(), 0, (Brush)Application.Current.TryFindResource("CardAltBrush"), true);
         for (var i = 0; i < r.Count; i++) Satir(r[i], i + 1, satirRenkKural?.Invoke(i) is { } renk ? Tema.AcikRenk(renk) : null, false);
         if (altBilgi is not null) Satir(altBilgi, r.Count + 1, null, true);
-        return p8 ? new ScrollViewer { Content = g, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled } : g;
+        return new TabloKaydirici { Content = g };
     }
 
     public static SecimAlani Secim(string? etiket, IEnumerable<SecimOgesi> secenekler, string? secili = null, string? bosEtiket = null) => new(etiket, secenekler, secili, bosEtiket);

@@ -26,7 +26,6 @@ public class Kimlik
         Kullanici = k;
         return true;
     }
-    public void Cikis() => Kullanici = null;
 
     /// <summary>PBKDF2 (SHA-256, rastgele tuz) özeti tek metinde.</summary>
     public static string SifreOzeti(string sifre)

@@ -130,7 +130,8 @@ public static class CbBelgeler
         };
         // For incoming types (collection, held-money deposit, deposit received) the relative is
         // labelled as the payer. For every other type they are labelled as the receiver.
-        if (yakin is not null) ciftler.Add(((tur == "tahsilat" || tur == "emanet_yatirma" || tur == "depozito_alindi") ? "Ödeyen" : "Teslim alan", K(yakin["ad_soyad"]) + " (" + app.Goster("yakin", "yakinlik", yakin["yakinlik"]) + ")"));
+        var gelen = tur == "tahsilat" || tur == "emanet_yatirma" || tur == "depozito_alindi";
+        if (yakin is not null) ciftler.Add((gelen ? "Ödeyen" : "Teslim alan", K(yakin["ad_soyad"]) + " (" + app.Goster("yakin", "yakinlik", yakin["yakinlik"]) + ")"));
         ciftler.Add(("Hareket", app.Goster("cari_hareket", "tur", tur) + (k.Bos("harcama_kalemi") ? "" : " · " + app.Goster("cari_hareket", "harcama_kalemi", k["harcama_kalemi"]))));
         if (!k.Bos("odeme_yontemi")) ciftler.Add(("Ödeme yöntemi", app.Goster("cari_hareket", "odeme_yontemi", k["odeme_yontemi"])));
         if (tahakkuk is not null) ciftler.Add(("İlgili tahakkuk", K(tahakkuk["belge_no"]) + " · " + tahakkuk.Metin("donem") + " · kalan " + Tr.ParaBicim(tahakkuk.Ondalik("kalan"))));
@@ -143,11 +144,12 @@ public static class CbBelgeler
         var islemci = !k.Bos("islem_yapan_id") ? app.GorunumAdi("personel", k.Tam("islem_yapan_id")) : "";
         var tanik = !k.Bos("tanik_id") ? app.GorunumAdi("personel", k.Tam("tanik_id")) : "";
         // For held-money spending both signatures belong to staff: the person who made the spend
-        // and a witness. For every other type the institution signs as receiver and the relative
-        // as payer. An empty staff name is passed as null, not as an empty string.
+        // and a witness. For incoming types the institution signs as receiver and the relative as
+        // payer; for refunds and every other type the institution hands over and the relative
+        // receives. An empty staff name is passed as null, not as an empty string.
         b.Imzalar(
-            new Imza(tur == "emanet_harcama" ? "İşlemi yapan personel" : "Teslim alan (kurum)", islemci.Length > 0 ? islemci : null),
-            tur == "emanet_harcama" ? new Imza("Tanık personel", tanik.Length > 0 ? tanik : null) : new Imza("Ödeyen / teslim eden", yakin?.Metin("ad_soyad")));
+            new Imza(tur == "emanet_harcama" ? "İşlemi yapan personel" : gelen ? "Teslim alan (kurum)" : "Teslim eden (kurum)", islemci.Length > 0 ? islemci : null),
+            tur == "emanet_harcama" ? new Imza("Tanık personel", tanik.Length > 0 ? tanik : null) : new Imza(gelen ? "Ödeyen / teslim eden" : "Teslim alan", yakin?.Metin("ad_soyad")));
         // This note is printed only for spending from held money.
         if (tur == "emanet_harcama") b.Not("Sakinin emanet parasından yapılan harcamadır; fiş aslı dosyada saklanır. Emanet ekstresi aileye ayrıca verilir.");
     }

@@ -183,13 +183,13 @@ public static class CbDemo
         // Every field defaults to 1. Entries in ek take priority and can turn individual
         // permissions off.
         long YakinEkle(long sid, string ad, string yakinlik, Kayit? ek = null) =>
-            app.Kaydet("yakin", Birlesim(new Kayit
+            app.Kaydet("yakin", Birlesim(ek ?? new Kayit(), new Kayit
             {
                 ["ad_soyad"] = ad, ["sakin_id"] = sid, ["yakinlik"] = yakinlik, ["telefon"] = Demo.Telefon(),
                 ["eposta"] = Demo.Eposta(ad), ["tckn"] = Demo.Tckn(), ["adres"] = Demo.Adres("Bursa"),
                 ["birincil_iletisim"] = 1, ["fatura_muhatabi"] = 1, ["olay_bildirimi_al"] = 1, ["saglik_ozeti_gorebilir"] = 1,
                 ["fatura_gorebilir"] = 1, ["foto_gorebilir"] = 1, ["aktif"] = 1,
-            }, ek), null, null, s);
+            }), null, null, s);
         foreach (var (anah, t) in sakinler)
         {
             // The surname is the text after the last space. A name with no space uses the whole

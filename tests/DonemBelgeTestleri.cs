@@ -102,6 +102,11 @@ public class DonemBelgeTestleri
         Assert.Contains("ikiyüzelliliraellikuruş", makbuz);
         Assert.Contains("Kuaför*çarşamba*", makbuz);
         Assert.Contains("EMANETPARAHARCAMABELGESİ", makbuz);
+        var yakin = app.Kaydet("yakin", new Kayit { ["sakin_id"] = sid, ["ad_soyad"] = "Test Yakın", ["yakinlik"] = "cocuk" });
+        var iade = app.Kaydet("cari_hareket", new Kayit { ["tur"] = "emanet_iade", ["tarih"] = Tr.Bugun(), ["sakin_id"] = sid, ["yakin_id"] = yakin, ["tutar"] = 500 });
+        var iadeMakbuzu = PdfMetni(DisaAktar.Pdf(app, BelgeServisi.KayitBelgesi(app, "cari_hareket", iade, "makbuz"), "iade"));
+        Assert.Contains("Teslimeden(kurum)", iadeMakbuzu);
+        Assert.DoesNotContain("Ödeyen", iadeMakbuzu);
 
         app.Kaydet("devam_hareket", new Kayit { ["sakin_id"] = sid, ["tur"] = "ayrilis", ["baslangic"] = Tr.Bugun(), ["ayrilis_nedeni"] = "aile_yanina" });
         Ortam.Hatasi(() => BelgeServisi.KayitBelgesi(app, "sakin", sid, "hastane-sevk"));

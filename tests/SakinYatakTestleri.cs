@@ -24,6 +24,9 @@ public class SakinYatakTestleri
         }
         Assert.Contains("dolu", durumlar);
         Assert.Contains("bos", durumlar);
+        var okan = app.Listele("yakin", new Kosul { ["ad_soyad"] = "Okan Ekinci" })[0];
+        Assert.False(okan.Bool("birincil_iletisim") || okan.Bool("fatura_muhatabi") || okan.Bool("saglik_ozeti_gorebilir"));
+        Assert.Equal("Nuran Ekinci", Cb.BirincilYakin(app, okan.Tam("sakin_id"))!.Metin("ad_soyad"));
     }
 
     [Fact]
